@@ -234,10 +234,10 @@ namespace UpdateSK
             if (cbShortcut.IsChecked == true)
                 CreateLink(Environment.SpecialFolder.Desktop, "ShortKeeper.exe", "", "ShortKeeper.lnk", "ShortKeeper (Shortcut Manager)");
 
-            // Close() is called from inside Closing when an abort happens; the window is already
-            // closing, so this does not reopen or cancel anything.
-            if (!CloseSK()) { Close(); return; }
-            if (!CloseAHK()) { Close(); return; }
+            // On an abort the handler just returns: the window is already closing, so it closes
+            // with no file swapped and nothing restarted.
+            if (!CloseSK()) return;
+            if (!CloseAHK()) return;
 
             // Each file is deleted and then the "_new" copy renamed onto it; both steps retry 20
             // times at 100 ms to wait for locks released by the processes just closed.
@@ -259,7 +259,7 @@ namespace UpdateSK
                             else
                             {
                                 MessageBox.Show("Unable to delete " + File + "\n\n" + exc.Message, "Apply update", MessageBoxButton.OK, MessageBoxImage.Stop);
-                                Close(); return;
+                                return;
                             }
                             continue;
                         }
@@ -280,7 +280,7 @@ namespace UpdateSK
                             else
                             {
                                 MessageBox.Show("Unable to rename some files\n\n" + exc.Message, "Apply update", MessageBoxButton.OK, MessageBoxImage.Stop);
-                                Close(); return;
+                                return;
                             }
                             continue;
                         }
