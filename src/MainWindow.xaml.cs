@@ -239,8 +239,10 @@ namespace UpdateSK
             if (!CloseSK()) return;
             if (!CloseAHK()) return;
 
-            // Each file is deleted and then the "_new" copy renamed onto it; both steps retry 20
-            // times at 100 ms to wait for locks released by the processes just closed.
+            // Each file is moved aside to "_old" (replacing one left by an earlier update) and then
+            // the "_new" copy renamed onto it; both steps retry 20 times at 100 ms to wait for
+            // locks released by the processes just closed. If the rename still fails, the old
+            // file is moved back before the update aborts.
             foreach (string File in FileToOverwrite)
             {
                 if (System.IO.File.Exists(File + "_new"))
@@ -250,7 +252,9 @@ namespace UpdateSK
                     {
                         try
                         {
-                            System.IO.File.Delete(File);
+                            System.IO.File.Delete(File + "_old");
+                            if (System.IO.File.Exists(File))
+                                System.IO.File.Move(File, File + "_old");
                         }
                         catch (Exception exc)
                         {
@@ -258,7 +262,7 @@ namespace UpdateSK
                                 Thread.Sleep(100);
                             else
                             {
-                                MessageBox.Show("Unable to delete " + File + "\n\n" + exc.Message, "Apply update", MessageBoxButton.OK, MessageBoxImage.Stop);
+                                MessageBox.Show("Unable to replace " + File + "\n\n" + exc.Message, "Apply update", MessageBoxButton.OK, MessageBoxImage.Stop);
                                 return;
                             }
                             continue;
@@ -279,6 +283,8 @@ namespace UpdateSK
                                 Thread.Sleep(100);
                             else
                             {
+                                if (System.IO.File.Exists(File + "_old"))
+                                    System.IO.File.Move(File + "_old", File);
                                 MessageBox.Show("Unable to rename some files\n\n" + exc.Message, "Apply update", MessageBoxButton.OK, MessageBoxImage.Stop);
                                 return;
                             }
