@@ -49,9 +49,9 @@ namespace UpdateSK
             {
                 // Assumes each appSettings element carries its key as the first attribute and its
                 // value as the last, as in <add key="Version" value="..." />.
-                if (xe.FirstAttribute.Value.ToString() == "Version")
+                if (xe.FirstAttribute.Value == "Version")
                 {
-                    if (xe.LastAttribute.Value.ToString() != "")
+                    if (xe.LastAttribute.Value != "")
                         bNewInstall = false;
                     break;
                 }
