@@ -190,8 +190,7 @@ namespace UpdateSK
             string TargetDir = AppDomain.CurrentDomain.BaseDirectory;
             // The WScript.Shell COM object, created late-bound through dynamic so no interop
             // assembly is needed.
-            Type T = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
-            dynamic shell = Activator.CreateInstance(T);
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
 
             try
             {
